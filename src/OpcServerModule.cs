@@ -257,7 +257,13 @@ namespace Runtime.Modules.OPCServer
         private object GetDefaultForTag(string tagName)
         {
             var rt = _tagManager?.GetTag(tagName);
-            return rt?.DataType?.ToLowerInvariant() switch
+            return GetDefaultForType(rt?.DataType);
+        }
+
+        /// <summary>Typed zero of a tag data type; Float32 for an unknown one.</summary>
+        internal static object GetDefaultForType(string dataType)
+        {
+            return dataType?.ToLowerInvariant() switch
             {
                 "bit" or "bool" or "boolean" => false,
                 "float32" or "float" => 0.0f,
