@@ -175,7 +175,7 @@ namespace Opc.Ua.Server
                 foreach (var baseAddress in configuration.ServerConfiguration.BaseAddresses)
                 {
                     string key = ToKey(baseAddress);
-                    if (key == null || s_runningServers.ContainsKey(key) || keys.Contains(key))
+                    if (key == null || s_runningServers.ContainsKey(key))
                         throw new ServiceResultException("BadTcpEndpointUrlInvalid");
                     keys.Add(key);
                 }
