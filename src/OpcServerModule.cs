@@ -25,6 +25,7 @@ namespace Runtime.Modules.OPCServer
         private string _serverName = "Norvirel OPC UA Server";
         private string _namespaceUri = "http://norvirel/opcua";
         private List<string> _allowedUserTokens = new List<string> { "Anonymous", "UserName", "Certificate" };
+        private readonly Dictionary<string, string> _users = new Dictionary<string, string>();
         // Symbol names to expose (empty = all tags from TagManager)
         private List<string> _exposedTags = new List<string>();
         private TagManager _tagManager;
@@ -91,6 +92,13 @@ namespace Runtime.Modules.OPCServer
             if (_allowedUserTokens.Count == 0)
                 _allowedUserTokens.AddRange(new[] { "Anonymous", "UserName", "Certificate" });
 
+            _users.Clear();
+            if (settings["users"] is JsonObject usersObj)
+            {
+                foreach (var user in usersObj)
+                    _users[user.Key] = user.Value?.GetValue<string>();
+            }
+
             _exposedTags.Clear();
             var tagsArr = entry["exposedTags"] as JsonArray;
             if (tagsArr != null)
@@ -132,7 +140,7 @@ namespace Runtime.Modules.OPCServer
             {
                 var tags = BuildTagDefinitions();
                 System.Diagnostics.Trace.WriteLine($"[OpcUaServerModule] Starting server with {tags.Count} tag(s) on {_endpoint}");
-                _host.StartAsync(tags, _endpoint, _serverName, _namespaceUri, _allowedUserTokens)
+                _host.StartAsync(tags, _endpoint, _serverName, _namespaceUri, _allowedUserTokens, _users)
                     .GetAwaiter().GetResult();
 
                 WireWriteCallback();

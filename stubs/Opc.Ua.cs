@@ -60,6 +60,7 @@ namespace Opc.Ua
     public class UserNameIdentityToken : UserIdentityToken
     {
         public string UserName { get; set; }
+        public string DecryptedPassword { get; set; }
 
         public override UserTokenType TokenType => UserTokenType.UserName;
     }

@@ -16,18 +16,20 @@ namespace Runtime.Modules.OPCServer.Server
     {
         private List<TagDefinition> _tagDefinitions = new List<TagDefinition>();
         private string _namespaceUri = "http://norvirel/opcua";
+        private IReadOnlyDictionary<string, string> _users = new Dictionary<string, string>();
         private readonly ConcurrentBag<ConnectionEvent> _connectionEvents = new ConcurrentBag<ConnectionEvent>();
 
         private TagNodeManager _tagNodeManager;
 
         /// <summary>
-        /// Configure this server instance with tag definitions and namespace.
+        /// Configure this server instance with tag definitions, namespace and user passwords.
         /// Must be called before the server starts.
         /// </summary>
-        public void Configure(List<TagDefinition> tags, string namespaceUri)
+        public void Configure(List<TagDefinition> tags, string namespaceUri, IReadOnlyDictionary<string, string> users)
         {
             _tagDefinitions = tags;
             _namespaceUri = namespaceUri;
+            _users = users;
         }
 
         /// <summary>Recorded server and session events.</summary>
@@ -97,10 +99,12 @@ namespace Runtime.Modules.OPCServer.Server
             }
         }
 
-        private static void OnImpersonateUser(object sender, ImpersonateEventArgs e)
+        private void OnImpersonateUser(object sender, ImpersonateEventArgs e)
         {
             if (e.NewIdentity is UserNameIdentityToken userName)
             {
+                if (!_users.TryGetValue(userName.UserName ?? "", out var password) || password != userName.DecryptedPassword)
+                    throw new ServiceResultException("BadUserAccessDenied");
                 e.Identity = new UserIdentity(userName);
                 System.Diagnostics.Trace.TraceInformation(
                     "[NorvirelStandardServer] User authenticated: {0}", userName.UserName);

@@ -18,7 +18,7 @@ namespace Runtime.Modules.OPCServer.Server
         /// </summary>
         public TagNodeManager NodeManager => _server?.NodeManager;
 
-        public Task StartAsync(List<TagDefinition> tags, string endpoint, string serverName, string namespaceUri, List<string> allowedUserTokens)
+        public Task StartAsync(List<TagDefinition> tags, string endpoint, string serverName, string namespaceUri, List<string> allowedUserTokens, IReadOnlyDictionary<string, string> users)
         {
             var configuration = new ApplicationConfiguration { ApplicationName = serverName };
             configuration.ServerConfiguration.BaseAddresses.Add(endpoint);
@@ -29,7 +29,7 @@ namespace Runtime.Modules.OPCServer.Server
             }
 
             var server = new NorvirelStandardServer();
-            server.Configure(tags, namespaceUri);
+            server.Configure(tags, namespaceUri, users);
             server.Start(configuration);
             _server = server;
             return Task.CompletedTask;

@@ -139,17 +139,19 @@ namespace Runtime.Tests
         [Fact]
         public void Sessions_FollowAllowedTokensAndAreRecorded()
         {
-            var module = NewModule(NewTags(), Config(Endpoint(48407), settings: ", \"allowedUserTokens\": [\"UserName\"]"));
+            var module = NewModule(NewTags(), Config(Endpoint(48407), settings: ", \"allowedUserTokens\": [\"UserName\"], \"users\": {\"operator\": \"pw\"}"));
             Assert.True(module.Start());
             var server = (NorvirelStandardServer)StandardServer.Find(Endpoint(48407));
 
             var refused = Assert.Throws<ServiceResultException>(() => server.CreateSession(new AnonymousIdentityToken()));
             Assert.Equal("BadIdentityTokenRejected", refused.Message);
-            var session = server.CreateSession(new UserNameIdentityToken { UserName = "operator" });
+            var denied = Assert.Throws<ServiceResultException>(() => server.CreateSession(new UserNameIdentityToken { UserName = "operator", DecryptedPassword = "x" }));
+            Assert.Equal("BadUserAccessDenied", denied.Message);
+            var session = server.CreateSession(new UserNameIdentityToken { UserName = "operator", DecryptedPassword = "pw" });
             server.CloseSession(session);
 
             Assert.Equal(
-                new[] { "Server starting", "Server started", "Client connected — Anonymous", "Session activated — operator", "Session closed — operator" },
+                new[] { "Server starting", "Server started", "Client connected — Anonymous", "Client connected — Anonymous", "Session activated — operator", "Session closed — operator" },
                 server.GetConnectionEvents().Select(e => e.Message));
             module.Shutdown();
         }
